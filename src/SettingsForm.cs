@@ -5,6 +5,110 @@ using System.Windows.Forms;
 
 namespace ScreenRuler
 {
+    /// <summary>Okno nastavení: záložka Obecné, výchozí profil a pojmenované profily.</summary>
+    internal sealed class SettingsForm : Form
+    {
+        private readonly IHost _host;
+        private readonly TabControl _tabs;
+        private readonly Button _add, _remove;
+
+        public bool AllowClose { get; set; }
+
+        public SettingsForm(IHost host, int selectProfileId)
+        {
+            _host = host; var S = host.S;
+            AutoScaleDimensions = new SizeF(96F, 96F);
+            AutoScaleMode = AutoScaleMode.Dpi;
+            Text = L.T("app.name");
+            FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            ClientSize = new Size(1024, 620); Font = new Font("Segoe UI", 9F);
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+
+            _tabs = new TabControl { Dock = DockStyle.Fill };
+            var general = new TabPage(L.T("tab.general"));
+            general.Controls.Add(new GeneralPage(host, this) { Dock = DockStyle.Fill });
+            _tabs.TabPages.Add(general);
+            AddTab(S.Default);
+            foreach (Profile p in S.Profiles) AddTab(p);
+
+            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 44 };
+            _add = new Button { Text = L.T("profile.add"), Location = new Point(8, 8), Size = new Size(170, 28), Enabled = host.Pro };
+            _remove = new Button { Text = L.T("profile.remove"), Location = new Point(184, 8), Size = new Size(170, 28) };
+            var exit = new Button { Text = L.T("tray.exit"), Location = new Point(876, 8), Size = new Size(140, 28) };
+            bottom.Controls.AddRange(new Control[] { _add, _remove, exit });
+            Controls.Add(_tabs);
+            Controls.Add(bottom);
+
+            _add.Click += delegate
+            {
+                int id = S.Default.Id;
+                foreach (Profile q in S.Profiles) id = Math.Max(id, q.Id);
+                var p = new Profile { Id = id + 1, Name = L.T("profile.new") };
+                S.Profiles.Add(p); S.Save();
+                _tabs.SelectedTab = AddTab(p);
+            };
+            _remove.Click += delegate
+            {
+                TabPage tab = _tabs.SelectedTab; var p = (Profile)tab.Tag;
+                if (MessageBox.Show(this, string.Format(L.T("profile.removeAsk"), p.Name), L.T("app.name"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                _host.RemoveProfile(p);
+                ((ProfilePage)tab.Controls[0]).Detach();
+                _tabs.TabPages.Remove(tab); tab.Dispose();
+            };
+            exit.Click += delegate { _host.Exit(); };
+            _tabs.SelectedIndexChanged += delegate { SyncButtons(); };
+
+            foreach (TabPage t in _tabs.TabPages)
+                if (t.Tag is Profile p && p.Id == selectProfileId) _tabs.SelectedTab = t;
+            SyncButtons();
+        }
+
+        private TabPage AddTab(Profile p)
+        {
+            var tab = new TabPage(p.IsDefault ? L.T("profile.default") : p.Name) { Tag = p };
+            tab.Controls.Add(new ProfilePage(_host, p, this) { Dock = DockStyle.Fill });
+            _tabs.TabPages.Add(tab);
+            return tab;
+        }
+
+        // Odebrat jde jen pojmenovaný profil.
+        private void SyncButtons()
+        {
+            var p = _tabs.SelectedTab?.Tag as Profile;
+            _remove.Visible = p != null && !p.IsDefault;
+        }
+
+        private IEnumerable<ProfilePage> Pages()
+        {
+            foreach (TabPage t in _tabs.TabPages)
+                if (t.Controls[0] is ProfilePage pp) yield return pp;
+        }
+
+        /// <summary>Id profilu vybrané záložky; 0 = Obecné.</summary>
+        public int CurrentProfileId
+        {
+            get { var p = _tabs.SelectedTab?.Tag as Profile; return p == null ? 0 : p.Id; }
+        }
+
+        public void UpdateTabTitle(Profile p)
+        {
+            foreach (TabPage t in _tabs.TabPages)
+                if (ReferenceEquals(t.Tag, p)) t.Text = p.Name;
+        }
+
+        public void RefreshRulerState() { foreach (ProfilePage pp in Pages()) pp.RefreshRulerState(); }
+
+        public void ReloadValues() { foreach (ProfilePage pp in Pages()) pp.LoadValues(); }
+
+        // Křížek okno jen schová do tray; zavírá ho až controller (AllowClose).
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (e.CloseReason == CloseReason.UserClosing && !AllowClose) { e.Cancel = true; _host.HideToTray(); }
+            base.OnFormClosing(e);
+        }
+    }
+
     internal sealed class GeneralPage : Panel
     {
         private readonly IHost _host;

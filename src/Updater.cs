@@ -11,9 +11,9 @@ namespace ScreenRuler
 {
     internal static class Updater
     {
-        public const string Site = "https://ixtenor.pro/rowfocus";
-        public const string ManifestUrl = Site + "/version.json";
-        private const string AllowedPrefix = "https://ixtenor.pro/";
+        public static readonly string Site = Environment.GetEnvironmentVariable("ROWFOCUS_SITE") ?? "https://ixtenor.pro/rowfocus";
+        public static readonly string ManifestUrl = Site + "/version.json";
+        private static readonly string AllowedPrefix = new Uri(Site).GetLeftPart(UriPartial.Authority) + "/";
         private const int MaxManifestChars = 64 * 1024;
 
         public static Version Current
