@@ -507,7 +507,7 @@ namespace ScreenRuler
         private sealed class HotkeyWindow : NativeWindow
         {
             public event Action<int> Pressed;
-            public HotkeyWindow() { CreateHandle(new CreateParams()); }
+            public HotkeyWindow() { CreateHandle(new CreateParams { Caption = "" }); }
             protected override void WndProc(ref Message m)
             {
                 if (m.Msg == 0x0312) { var ev = Pressed; if (ev != null) ev((int)m.WParam); }
@@ -719,7 +719,7 @@ namespace ScreenRuler
             foreach (RulerSet s in _sets.Values) s.Dispose();
             _top.Close();
             _side.Close();
-            _hk.DestroyHandle();
+            _hk.ReleaseHandle();   // the process ends here; Mono cannot DestroyHandle a plain NativeWindow
             ExitThread();
         }
         #endregion
