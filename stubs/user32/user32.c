@@ -171,12 +171,35 @@ int GetWindowTextW(HWND h, uint16_t *buf, int max)
     return len;
 }
 
+/* _NET_WM_WINDOW_TYPE of the window, or None */
+static Atom window_type(Window w)
+{
+    Atom type, t = None;
+    int format;
+    unsigned long n, after;
+    unsigned char *data = NULL;
+    if (XGetWindowProperty(dpy, w, XInternAtom(dpy, "_NET_WM_WINDOW_TYPE", False), 0, 1, False, XA_ATOM,
+                           &type, &format, &n, &after, &data) == Success && data && n == 1 && format == 32)
+        t = (Atom)((long *)data)[0];
+    if (data) XFree(data);
+    return t;
+}
+
+/* a dock (panel, tray) is the taskbar and a desktop window is the desktop, as Windows' shell classes;
+   any other window answers with the class of WM_CLASS */
 int GetClassNameW(HWND h, uint16_t *buf, int max)
 {
     XClassHint ch;
+    Atom t;
     int len = 0;
     if (max > 0) buf[0] = 0;
-    if (!h || !D() || !XGetClassHint(dpy, (Window)h, &ch)) return 0;
+    if (!h || !D()) return 0;
+    t = window_type((Window)h);
+    if (t != None && t == XInternAtom(dpy, "_NET_WM_WINDOW_TYPE_DOCK", False))
+        return to_utf16((const unsigned char *)"Shell_TrayWnd", buf, max);
+    if (t != None && t == XInternAtom(dpy, "_NET_WM_WINDOW_TYPE_DESKTOP", False))
+        return to_utf16((const unsigned char *)"Progman", buf, max);
+    if (!XGetClassHint(dpy, (Window)h, &ch)) return 0;
     if (ch.res_class) len = to_utf16((unsigned char *)ch.res_class, buf, max);
     XFree(ch.res_name);
     XFree(ch.res_class);

@@ -81,6 +81,9 @@ namespace ScreenRuler.Tests
 
         public static void Pointer(int x, int y) { Cursor.Position = new Point(x, y); Pump(150); }
 
+        // over no window (the tray balloons show at the bottom right)
+        public static void Away() { Pointer(1000, 80); }
+
         // another program's window, found as the program finds it; the pointer goes over it
         // (Xvfb without a window manager gives the focus to the window under the pointer)
         public static nint Xlogo(out Process proc, int x = 200, int y = 150, int w = 400, int h = 300)
