@@ -54,6 +54,7 @@ namespace ScreenRuler
                 if (MessageBox.Show(this, string.Format(L.T("profile.removeAsk"), p.Name), L.T("app.name"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 _host.RemoveProfile(p);
                 ((ProfilePage)tab.Controls[0]).Detach();
+                _tabs.SelectedIndex--;   // nejdřív vybrat sousední záložku
                 _tabs.TabPages.Remove(tab); tab.Dispose();
             };
             exit.Click += delegate { _host.Exit(); };

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -13,20 +15,29 @@ using Xunit;
 
 namespace ScreenRuler.Tests
 {
-    // Runs a test on a UI thread of its own, with the settings folder in a fresh temp folder
-    // (Mono takes ApplicationData from XDG_CONFIG_HOME), and joins the program's parts as Program does.
+    // Runs each test on the one UI thread of the test run (Mono's WindowsFormsSynchronizationContext posts to
+    // the thread that first used it), with the settings folder in a fresh temp folder (Mono takes
+    // ApplicationData from XDG_CONFIG_HOME), and joins the program's parts as Program does.
     internal static class Ui
     {
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+        static Ui()
+        {
+            var t = new Thread(() => { foreach (Action a in Work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+        }
+
         public static void Run(Action body)
         {
             string dir = Path.Combine(Path.GetTempPath(), "rowfocus-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
             Exception error = null;
-            var t = new Thread(() => { try { body(); } catch (Exception ex) { error = ex; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            Assert.True(t.Join(90000), "test timed out");
+            var done = new ManualResetEventSlim();
+            Work.Add(() => { try { body(); } catch (Exception ex) { error = ex; } finally { done.Set(); } });
+            Assert.True(done.Wait(90000), "test timed out");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
@@ -77,6 +88,35 @@ namespace ScreenRuler.Tests
                 if (inner != null) return inner;
             }
             return null;
+        }
+
+        // the settings window of a first start, on its General tab
+        public static SettingsForm OpenGeneral(AppController app)
+        {
+            SettingsForm f = null;
+            Assert.True(Until(() => (f = SettingsWindow(app)) != null && f.Visible));
+            Find<TabControl>(f).SelectedIndex = 0;
+            Pump(100);
+            return f;
+        }
+
+        public static void Click(Control root, string key) { Find<Button>(root, b => b.Text.StartsWith(L.T(key))).PerformClick(); Pump(100); }
+
+        // answers the message boxes that come up, and keeps their texts (Mono's MessageBoxForm holds it in msgbox_text)
+        public static List<string> AnswerMessageBoxes(DialogResult answer = DialogResult.OK)
+        {
+            var seen = new List<string>();
+            var t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    seen.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
+                    f.DialogResult = answer;
+                }
+            };
+            t.Start();
+            return seen;
         }
 
         public static void Pointer(int x, int y) { Cursor.Position = new Point(x, y); Pump(150); }
