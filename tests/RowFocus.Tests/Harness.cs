@@ -113,6 +113,7 @@ namespace ScreenRuler.Tests
                 {
                     seen.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
                     f.DialogResult = answer;
+                    t.Stop();
                 }
             };
             t.Start();
