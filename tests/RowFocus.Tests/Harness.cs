@@ -36,7 +36,16 @@ namespace ScreenRuler.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
             Exception error = null;
             var done = new ManualResetEventSlim();
-            Work.Add(() => { try { body(); } catch (Exception ex) { error = ex; } finally { done.Set(); } });
+            Work.Add(() =>
+            {
+                try { body(); }
+                catch (Exception ex) { error = ex; }
+                finally
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();   // what Exit leaves to the process's end
+                    done.Set();
+                }
+            });
             Assert.True(done.Wait(90000), "test timed out");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
@@ -62,6 +71,16 @@ namespace ScreenRuler.Tests
             var app = new AppController(new EventWaitHandle(false, EventResetMode.AutoReset), new EventWaitHandle(false, EventResetMode.AutoReset), tray, link);
             Pump(200);
             return app;
+        }
+
+        public static string Repo
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
+                return dir;
+            }
         }
 
         public static T Get<T>(object o, string field)
