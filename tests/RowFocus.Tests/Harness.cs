@@ -141,6 +141,14 @@ namespace ScreenRuler.Tests
 
         public static void Pointer(int x, int y) { Cursor.Position = new Point(x, y); Pump(150); }
 
+        // real pointer input through XTEST
+        public static void Xdo(string args)
+        {
+            Process p = Process.Start("xdotool", args);
+            Until(() => p.HasExited);
+            Pump(200);
+        }
+
         // over no window (the tray balloons show at the bottom right)
         public static void Away() { Pointer(1000, 80); }
 
