@@ -1,16 +1,18 @@
 /* libuser32.so - a stand-in for Windows' user32.dll on Linux, answering from X11.
  * It implements exactly the entry points src/ScreenRuler/Native.cs imports. Mono loads it for
  * DllImport("user32.dll") when this directory is on LD_LIBRARY_PATH; under Mono a WinForms Handle is an X window id.
- * Build: make -C stubs/user32   (= gcc -shared -fPIC -O2 -o libuser32.so user32.c -lX11 -lXRes)
- * Deps:  libx11-dev libxres-dev
+ * Build: make -C stubs/user32   (= gcc -shared -fPIC -O2 -o libuser32.so user32.c -lX11 -lXRes -lXext)
+ * Deps:  libx11-dev libxres-dev libxext-dev
  */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <time.h>
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/Xutil.h>
 #include <X11/extensions/XRes.h>
+#include <X11/extensions/shape.h>
 
 typedef uintptr_t HWND;
 typedef int (*WNDENUMPROC)(HWND, intptr_t);
@@ -43,8 +45,9 @@ static int attrs(HWND h, XWindowAttributes *a)
     return h && D() && XGetWindowAttributes(dpy, (Window)h, a);
 }
 
-/* top-level ancestor: the one whose parent is the root; 0 for the root or a window that is gone */
-static Window top_level(Window w)
+/* outermost ancestor: the one whose parent is the root (under a window manager, its frame);
+   0 for the root or a window that is gone */
+static Window outermost(Window w)
 {
     Window r, parent, *kids;
     unsigned int n;
@@ -58,6 +61,59 @@ static Window top_level(Window w)
     }
 }
 
+/* whether w carries WM_STATE */
+static int has_wm_state(Window w, Atom wm_state)
+{
+    Atom type = None;
+    int format;
+    unsigned long n, after;
+    unsigned char *data = NULL;
+    if (XGetWindowProperty(dpy, w, wm_state, 0, 0, False, AnyPropertyType, &type, &format, &n, &after, &data) == Success
+        && data) XFree(data);
+    return type != None;
+}
+
+/* the first descendant of w that carries WM_STATE, searched level by level as xprop finds a client window;
+   0 where none has it */
+static Window child_with_wm_state(Window w, Atom wm_state)
+{
+    Window r, parent, *kids = NULL, found = 0;
+    unsigned int n, i;
+    if (!XQueryTree(dpy, w, &r, &parent, &kids, &n)) return 0;
+    for (i = 0; i < n && !found; i++)
+        if (has_wm_state(kids[i], wm_state)) found = kids[i];
+    for (i = 0; i < n && !found; i++) found = child_with_wm_state(kids[i], wm_state);
+    if (kids) XFree(kids);
+    return found;
+}
+
+/* the top-level window as Windows means it: the program's window in the outermost one t, that is t or its
+   first descendant with WM_STATE, which a window manager sets on the windows it manages (the client in its
+   frame); t itself where none has it. That last answer is kept for a second: the program asks every 40 ms,
+   and without a window manager the whole tree of t is searched */
+static Window client_of(Window t)
+{
+    static Window bare;
+    static time_t bare_at;
+    Window c;
+    Atom wm_state;
+    if (!t) return 0;
+    if (t == bare && time(NULL) - bare_at < 1) return t;
+    wm_state = XInternAtom(dpy, "WM_STATE", False);
+    if (has_wm_state(t, wm_state)) return t;
+    c = child_with_wm_state(t, wm_state);
+    if (c) return c;
+    bare = t;
+    bare_at = time(NULL);
+    return t;
+}
+
+/* top-level ancestor: the program's window that holds w; 0 for the root or a window that is gone */
+static Window top_level(Window w)
+{
+    return client_of(outermost(w));
+}
+
 HWND GetForegroundWindow(void)
 {
     Window focus, r, child;
@@ -68,7 +124,7 @@ HWND GetForegroundWindow(void)
     if (focus != PointerRoot && focus != None && focus != root) return top_level(focus);
     /* focus follows the pointer (Xvfb without a window manager): the top-level under the pointer */
     if (!XQueryPointer(dpy, root, &r, &child, &rx, &ry, &wx, &wy, &mask)) return 0;
-    return child;
+    return client_of(child);
 }
 
 HWND GetAncestor(HWND h, unsigned int flags)
@@ -225,10 +281,11 @@ unsigned int GetWindowThreadProcessId(HWND h, unsigned int *pid)
 
 HWND GetShellWindow(void) { return 0; }
 
+/* raises the outermost window (the frame), focuses h */
 int SetForegroundWindow(HWND h)
 {
     XWindowAttributes a;
-    Window t = top_level((Window)h);
+    Window t = outermost((Window)h);
     if (!t) return 0;
     XRaiseWindow(dpy, t);
     if (attrs(h, &a) && a.map_state == IsViewable) XSetInputFocus(dpy, (Window)h, RevertToPointerRoot, CurrentTime);
@@ -236,11 +293,11 @@ int SetForegroundWindow(HWND h)
     return 1;
 }
 
-/* only the z-order part: HWND_TOP (0) and HWND_TOPMOST (-1) raise the top-level window */
+/* only the z-order part: HWND_TOP (0) and HWND_TOPMOST (-1) raise the outermost window (the frame) */
 int SetWindowPos(HWND h, intptr_t after, int x, int y, int cx, int cy, unsigned int flags)
 {
     (void)x; (void)y; (void)cx; (void)cy; (void)flags;
-    Window t = top_level((Window)h);
+    Window t = outermost((Window)h);
     if (!t) return 0;
     if (after == 0 || after == -1) XRaiseWindow(dpy, t);
     XSync(dpy, False);
@@ -251,7 +308,7 @@ int SetWindowPos(HWND h, intptr_t after, int x, int y, int cx, int cy, unsigned 
 int RegisterHotKey(HWND h, int id, unsigned int mods, unsigned int vk) { (void)h; (void)id; (void)mods; (void)vk; return 1; }
 int UnregisterHotKey(HWND h, int id) { (void)h; (void)id; return 1; }
 
-/* the root's children, topmost first (XQueryTree lists them bottom to top) */
+/* the root's children, topmost first (XQueryTree lists them bottom to top), each as its program's window */
 int EnumWindows(WNDENUMPROC cb, intptr_t lparam)
 {
     Window r, parent, *kids = NULL;
@@ -259,12 +316,12 @@ int EnumWindows(WNDENUMPROC cb, intptr_t lparam)
     int i;
     if (!D() || !XQueryTree(dpy, root, &r, &parent, &kids, &n)) return 0;
     for (i = (int)n - 1; i >= 0; i--)
-        if (!cb(kids[i], lparam)) break;
+        if (!cb(client_of(kids[i]), lparam)) break;
     if (kids) XFree(kids);
     return 1;
 }
 
-/* Get/SetWindowLongW: one value per window and index, nothing more */
+/* Get/SetWindowLongW: one value per window and index; GWL_EXSTYLE's WS_EX_TRANSPARENT also acts, below */
 static struct { HWND h; int index, value; } *longs;
 static int nlongs;
 
@@ -285,6 +342,7 @@ int GetWindowLongW(HWND h, int index)
 int SetWindowLongW(HWND h, int index, int value)
 {
     int i = find_long(h, index), old;
+    Window t;
     if (i < 0)
     {
         void *p = realloc(longs, (nlongs + 1) * sizeof *longs);
@@ -295,5 +353,14 @@ int SetWindowLongW(HWND h, int index, int value)
     }
     old = longs[i].value;
     longs[i].value = value;
+    /* WS_EX_TRANSPARENT: an empty input shape on the outermost window lets the clicks through to the window
+       beneath; cleared, the default input shape comes back */
+    t = index == -20 ? outermost((Window)h) : 0;
+    if (t)
+    {
+        if (value & 0x20) XShapeCombineRectangles(dpy, t, ShapeInput, 0, 0, NULL, 0, ShapeSet, Unsorted);
+        else XShapeCombineMask(dpy, t, ShapeInput, 0, 0, None, ShapeSet);
+        XSync(dpy, False);
+    }
     return old;
 }
