@@ -30,6 +30,7 @@ namespace ScreenRuler
                     try { Directory.CreateDirectory(Settings.Dir); File.WriteAllText(AppController.LinkKeyFile, linkKey); }
                     catch { }
                 }
+                Native.AllowSetForegroundWindow(-1);   // ASFW_ANY: this start is in front and lets the running one come forward
                 show.Set();
                 return;
             }

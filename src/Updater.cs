@@ -72,7 +72,7 @@ namespace ScreenRuler
 
             var ver = Version.Parse(version);
             string note = notes.TryGetValue(L.Lang, out var cur) ? cur : (notes.TryGetValue("en", out var en) ? en : "");
-            return new Info { Version = ver, VersionText = version, Url = url, Sha256 = sha.ToLowerInvariant(), Notes = note, Size = size, IsNewer = ver > Current, Revoked = revoked };
+            return new Info { Version = ver, VersionText = version, Url = url, Sha256 = sha.ToLowerInvariant(), Notes = note, Size = size, IsNewer = new Version(ver.Major, ver.Minor, Math.Max(0, ver.Build)) > Current, Revoked = revoked };
         }
 
         private sealed class TimeoutWebClient : WebClient

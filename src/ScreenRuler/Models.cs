@@ -151,7 +151,8 @@ namespace ScreenRuler
             lines.Add("Revoked=" + string.Join(",", Revoked));
             foreach (Profile p in new[] { Default }.Concat(Profiles)) Write(lines, "p" + p.Id + ".", p);
             Directory.CreateDirectory(Dir);
-            File.WriteAllLines(FilePath, lines, Encoding.UTF8);
+            File.WriteAllLines(FilePath + ".tmp", lines, Encoding.UTF8);   // a write cut short leaves the old file whole
+            if (File.Exists(FilePath)) File.Replace(FilePath + ".tmp", FilePath, null); else File.Move(FilePath + ".tmp", FilePath);
         }
 
         // public fields of simple types (and RulerStyle, nested) ↔ key=value

@@ -30,6 +30,7 @@ namespace ScreenRuler
         [DllImport("user32.dll", ExactSpelling = true)] private static extern uint GetWindowThreadProcessId(nint h, out uint pid);
         [DllImport("user32.dll", ExactSpelling = true)] private static extern nint GetShellWindow();
         [DllImport("user32.dll", ExactSpelling = true)] private static extern bool SetForegroundWindow(IntPtr h);
+        [DllImport("user32.dll", ExactSpelling = true)] public static extern bool AllowSetForegroundWindow(int pid);
         [DllImport("user32.dll", ExactSpelling = true)] private static extern bool SetWindowPos(IntPtr h, IntPtr after, int x, int y, int cx, int cy, uint flags);
         [DllImport("user32.dll", ExactSpelling = true)] public static extern bool RegisterHotKey(IntPtr h, int id, uint mods, uint vk);
         [DllImport("user32.dll", ExactSpelling = true)] public static extern bool UnregisterHotKey(IntPtr h, int id);

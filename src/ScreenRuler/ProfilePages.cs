@@ -47,7 +47,7 @@ namespace ScreenRuler
                 Controls.Add(pick);
 
                 _name.TextChanged += delegate { p.Name = _name.Text.Trim(); _form.UpdateTabTitle(p); S.Save(); };
-                _proc.Leave += delegate { ApplyProcess(_proc.Text); };
+                _proc.LostFocus += delegate { ApplyProcess(_proc.Text); };   // also when the window is left or hidden
                 pick.Click += delegate
                 {
                     string proc, title;
@@ -148,6 +148,7 @@ namespace ScreenRuler
             _set.H.StateChanged += RefreshRulerState;
             _set.V.StateChanged += RefreshRulerState;
             RefreshRulerState();
+            Disposed += delegate { Detach(); };
         }
 
         private void ApplyProcess(string text)

@@ -281,17 +281,23 @@ unsigned int GetWindowThreadProcessId(HWND h, unsigned int *pid)
 
 HWND GetShellWindow(void) { return 0; }
 
-/* raises the outermost window (the frame), focuses h */
+/* raises the outermost window (the frame), focuses h; where focus follows the pointer (no window manager)
+   it stays so, or nothing else could come in front again */
 int SetForegroundWindow(HWND h)
 {
     XWindowAttributes a;
-    Window t = outermost((Window)h);
+    Window t = outermost((Window)h), f;
+    int rv;
     if (!t) return 0;
     XRaiseWindow(dpy, t);
-    if (attrs(h, &a) && a.map_state == IsViewable) XSetInputFocus(dpy, (Window)h, RevertToPointerRoot, CurrentTime);
+    XGetInputFocus(dpy, &f, &rv);
+    if (f != PointerRoot && f != None && f != root && attrs(h, &a) && a.map_state == IsViewable)
+        XSetInputFocus(dpy, (Window)h, RevertToPointerRoot, CurrentTime);
     XSync(dpy, False);
     return 1;
 }
+
+int AllowSetForegroundWindow(int pid) { (void)pid; return 1; }
 
 /* only the z-order part: HWND_TOP (0) and HWND_TOPMOST (-1) raise the outermost window (the frame) */
 int SetWindowPos(HWND h, intptr_t after, int x, int y, int cx, int cy, unsigned int flags)
@@ -304,8 +310,8 @@ int SetWindowPos(HWND h, intptr_t after, int x, int y, int cx, int cy, unsigned 
     return 1;
 }
 
-/* a plain stand-in: hotkeys register fine and never fire */
-int RegisterHotKey(HWND h, int id, unsigned int mods, unsigned int vk) { (void)h; (void)id; (void)mods; (void)vk; return 1; }
+/* a plain stand-in: there are no global hotkeys here, so none registers */
+int RegisterHotKey(HWND h, int id, unsigned int mods, unsigned int vk) { (void)h; (void)id; (void)mods; (void)vk; return 0; }
 int UnregisterHotKey(HWND h, int id) { (void)h; (void)id; return 1; }
 
 /* the root's children, topmost first (XQueryTree lists them bottom to top), each as its program's window */

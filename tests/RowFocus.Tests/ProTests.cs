@@ -9,7 +9,8 @@ namespace ScreenRuler.Tests
     // No licence key exists for this build: the Pro jobs are tried behind the lock.
     public class ProTests
     {
-        // Job 6: in Free the Default profile applies even to a program that has its own; Add is locked, Remove works.
+        // Job 6: in Free the Default profile applies even to a program that has its own; Add is locked, a typed program
+        // is kept when the window goes to the tray, Remove works.
         [Fact]
         public void InFreeOnlyTheDefaultProfileApplies()
         {
@@ -31,6 +32,12 @@ namespace ScreenRuler.Tests
                     Assert.False(remove.Visible);
                     Ui.Find<TabControl>(f).SelectedIndex = 2;
                     Assert.True(remove.Visible);
+                    TextBox proc = Ui.Find<TextBox>(f, t => t.Text == "xlogo");
+                    proc.Focus();
+                    proc.Text = "xcalc";
+                    f.Close();   // to the tray: the typed program is kept
+                    Assert.Equal("xcalc", Settings.Load().Profiles[0].Process);
+                    app.ShowSettings();
                     var asked = Ui.AnswerMessageBoxes(DialogResult.Yes);
                     remove.PerformClick();
                     Assert.Equal(new[] { string.Format(L.T("profile.removeAsk"), "Logo") }, asked);

@@ -7,13 +7,14 @@ namespace ScreenRuler.Tests
 {
     public class SettingsTests
     {
-        // Job 5: a change in a ruler's column restyles the running ruler at once and is kept; copy fills the other.
+        // Job 5: a change in a ruler's column restyles the running ruler at once and is kept; copy fills the other;
+        // the column names the window the ruler is over.
         [Fact]
         public void RulerLookChangesRestyleTheRunningRulerAndAreKept()
         {
             Ui.Run(() =>
             {
-                Process x = null;
+                Process x = null, c = null;
                 Ui.Xlogo(out x);
                 AppController app = Ui.Start(tray: false);
                 try
@@ -29,12 +30,17 @@ namespace ScreenRuler.Tests
                     Assert.Equal(40, Settings.Load().Default.H.Thickness);
                     Ui.Click(col, "col.copy");   // "Copy settings to the vertical ruler"
                     Assert.Equal(40, app.S.Default.V.Thickness);
+                    c = Process.Start("xcalc", "-geometry +700+150");
+                    Assert.True(Ui.Until(() => Native.ListAppWindows().Any(t => t.Item2 == "Calculator")));
+                    Ui.Pointer(760, 250);
+                    app.SetRuler(h, true);   // the running ruler goes over another window, and the column says so
+                    Assert.NotNull(Ui.Find<Label>(col, l => l.Text == L.T("col.overWindow") + " Calculator"));
                 }
-                finally { app.Exit(); x.Kill(); }
+                finally { app.Exit(); x.Kill(); c?.Kill(); }
             });
         }
 
-        // Job 9: Čeština rebuilds the settings window and the tray menu in Czech.
+        // Job 9: Čeština rebuilds the settings window and the tray menu in Czech; the old window is let go.
         [Fact]
         public void SwitchingTheLanguageRebuildsWindowAndTrayMenu()
         {
@@ -44,8 +50,11 @@ namespace ScreenRuler.Tests
                 try
                 {
                     SettingsForm f = Ui.OpenGeneral(app);
+                    System.Func<int> handlers = () => Ui.Get<System.Action>(Ui.Active(app).H, "StateChanged").GetInvocationList().Length;
+                    int before = handlers();
                     Ui.Find<ComboBox>(f).SelectedIndex = 1;
                     Assert.True(Ui.Until(() => Ui.SettingsWindow(app) != f && f.IsDisposed));
+                    Assert.Equal(before, handlers());   // the old window's pages let go of the rulers
                     Assert.Equal("cs", Settings.Load().Language);
                     Assert.Equal("Ukončit", L.T("tray.exit"));
                     Assert.NotNull(Ui.Find<Button>(Ui.SettingsWindow(app), b => b.Text == "Ukončit"));

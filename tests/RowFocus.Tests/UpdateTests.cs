@@ -125,7 +125,7 @@ namespace ScreenRuler.Tests
                     site.WaitForExit();
                     Assert.StartsWith(L.T("upd.failed"), Check(app));
 
-                    site = Serve(dir, Updater.Current.ToString(), setup);
+                    site = Serve(dir, Updater.Current + ".0", setup);   // the same version, with a revision
                     Assert.Equal(string.Format(L.T("upd.latest"), Updater.Current), Check(app));
                 }
                 finally { app.Exit(); site.Kill(); }

@@ -262,6 +262,7 @@ namespace ScreenRuler
                     s.Target = t;
                     RulerForm other = r.Horizontal ? s.V : s.H;   // posunout, pokud druhá lišta nebude sedět
                     if (other.RulerOn) other.EnsureInsideTarget();
+                    if (r.RulerOn) r.RaiseStateChanged();   // already on: the pages show the new window
                 }
 
                 r.SetOn(true);
@@ -282,7 +283,7 @@ namespace ScreenRuler
             if (!Pro) return;
             Profile p = _active.P;
             p.ShadeOn = !p.ShadeOn;
-            if (p.ShadeOn && !_active.AnyOn) SetRuler(_active.H, true);   // stín potřebuje zapnutou lištu
+            if (p.ShadeOn && !_active.AnyOn) SetRuler(p.H.Enabled || !p.ShadeCross ? _active.H : _active.V, true);   // stín potřebuje zapnutou lištu
             S.RaiseChanged();
             if (_settings != null && !_settings.IsDisposed) _settings.ReloadValues();
         }
