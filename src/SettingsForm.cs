@@ -53,7 +53,6 @@ namespace ScreenRuler
                 TabPage tab = _tabs.SelectedTab; var p = (Profile)tab.Tag;
                 if (MessageBox.Show(this, string.Format(L.T("profile.removeAsk"), p.Name), L.T("app.name"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 _host.RemoveProfile(p);
-                ((ProfilePage)tab.Controls[0]).Detach();
                 _tabs.SelectedIndex--;   // nejdřív vybrat sousední záložku
                 _tabs.TabPages.Remove(tab); tab.Dispose();
             };

@@ -151,8 +151,9 @@ namespace ScreenRuler
             lines.Add("Revoked=" + string.Join(",", Revoked));
             foreach (Profile p in new[] { Default }.Concat(Profiles)) Write(lines, "p" + p.Id + ".", p);
             Directory.CreateDirectory(Dir);
-            File.WriteAllLines(FilePath + ".tmp", lines, Encoding.UTF8);   // a write cut short leaves the old file whole
-            if (File.Exists(FilePath)) File.Replace(FilePath + ".tmp", FilePath, null); else File.Move(FilePath + ".tmp", FilePath);
+            string path = FilePath, tmp = path + ".tmp";
+            File.WriteAllLines(tmp, lines, Encoding.UTF8);   // a write cut short leaves the old file whole
+            if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
         }
 
         // public fields of simple types (and RulerStyle, nested) ↔ key=value
