@@ -105,8 +105,7 @@ namespace ScreenRuler
             _timer.Tick += Tick;
             _timer.Start();
 
-            SynchronizationContext sc = SynchronizationContext.Current;
-            _ui = sc ?? new WindowsFormsSynchronizationContext();   // WinForms app has one; isn't guaranteed
+            _ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();   // WinForms app has one; isn't guaranteed
             new System.Threading.Thread(() =>     // vlákno-bezpečné vyvolání přes UI vlákno
             {
                 try
@@ -329,8 +328,8 @@ namespace ScreenRuler
             {
                 Profile p = s.P;
                 bool gated = Pro || p.IsDefault;
-                foreach (RulerForm ig in new[] { s.H, s.V })
-                    if (ig.RulerOn && (!gated || !ig.St.Enabled)) ig.SetOn(false);
+                foreach (RulerForm r in new[] { s.H, s.V })
+                    if (r.RulerOn && (!gated || !r.St.Enabled)) r.SetOn(false);
                 if (s.AnyOn && !Native.IsWindow(s.Target)) { s.H.SetOn(false); s.V.SetOn(false); }
                 if (!s.AnyOn) { s.HideAll(); continue; }
 

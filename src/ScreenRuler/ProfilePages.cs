@@ -244,8 +244,8 @@ namespace ScreenRuler
             }
 
             int hT = Math.Min(p.H.Thickness, 120), vT = Math.Min(p.V.Thickness, 120);
-            Rectangle rh2 = new Rectangle(0, 190 - hT / 2, rc.Width, hT);
-            Rectangle rv2 = new Rectangle(185 - vT / 2, 0, vT, rc.Height);
+            Rectangle hBand = new Rectangle(0, 190 - hT / 2, rc.Width, hT);
+            Rectangle vBand = new Rectangle(185 - vT / 2, 0, vT, rc.Height);
 
             bool hOn = p.H.Enabled, vOn = p.V.Enabled;
 
@@ -255,8 +255,8 @@ namespace ScreenRuler
             {
                 using (Region dim = new Region(rc))
                 {
-                    if (hOn) dim.Exclude(rh2);
-                    if (p.ShadeCross && vOn) dim.Exclude(rv2);
+                    if (hOn) dim.Exclude(hBand);
+                    if (p.ShadeCross && vOn) dim.Exclude(vBand);
                     using (SolidBrush bd = new SolidBrush(Color.FromArgb(p.ShadeOpacityPct * 255 / 100, p.ShadeColor)))
                         g.FillRegion(bd, dim);
                 }
@@ -266,8 +266,8 @@ namespace ScreenRuler
             if (shade && p.ShadeHideRuler) return;
 
             double pxmm = s.PixelsPerMm(System.Windows.Forms.Screen.PrimaryScreen.DeviceName);
-            if (hOn) DrawWithAlpha(g, rh2, true, p.H, pxmm);
-            if (vOn) DrawWithAlpha(g, rv2, false, p.V, pxmm);
+            if (hOn) DrawWithAlpha(g, hBand, true, p.H, pxmm);
+            if (vOn) DrawWithAlpha(g, vBand, false, p.V, pxmm);
         }
 
         /// <summary>Paint ruler style to a partial bitmap and copy it with the style's opacity.</summary>

@@ -81,7 +81,7 @@ namespace ScreenRuler
 
         private int? _off;    // odsazení středové čáry od hrany cíle; null = ještě nemá místo
         private int? _grab;   // při tažení: kurzor minus středová čára
-        private bool _ct;
+        private bool _clickThrough;
 
         public RulerForm(RulerSet set, bool horizontal)
         {
@@ -94,7 +94,7 @@ namespace ScreenRuler
 
         public RulerStyle St { get { return Horizontal ? Set.P.H : Set.P.V; } }
 
-        protected override bool ClickThrough { get { return _ct; } }
+        protected override bool ClickThrough { get { return _clickThrough; } }
 
         public int? ScreenPos { get { return _off + Origin(); } }
 
@@ -154,12 +154,12 @@ namespace ScreenRuler
 
         public void SyncClickThrough()
         {
-            bool ct = St.ClickThrough || ForceClickThrough;
-            if (ct == _ct) return;
-            _ct = ct;
+            bool clickThrough = St.ClickThrough || ForceClickThrough;
+            if (clickThrough == _clickThrough) return;
+            _clickThrough = clickThrough;
             _grab = null;
             int ex = Native.GetWindowLong(Handle, Native.GWL_EXSTYLE);
-            ex = ct ? ex | Native.WS_EX_TRANSPARENT | Native.WS_EX_LAYERED : ex & ~Native.WS_EX_TRANSPARENT;   // LAYERED nese průhlednost
+            ex = clickThrough ? ex | Native.WS_EX_TRANSPARENT | Native.WS_EX_LAYERED : ex & ~Native.WS_EX_TRANSPARENT;   // LAYERED nese průhlednost
             Native.SetWindowLong(Handle, Native.GWL_EXSTYLE, ex);
         }
 
@@ -181,7 +181,7 @@ namespace ScreenRuler
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            if (e.Button == MouseButtons.Left && !_ct) _grab = Along(Cursor.Position) - ScreenPos;
+            if (e.Button == MouseButtons.Left && !_clickThrough) _grab = Along(Cursor.Position) - ScreenPos;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
