@@ -6,7 +6,7 @@ namespace ScreenRuler.Tests
 {
     public class HandleTests
     {
-        // Job 4: the pointer at the top edge shows the vertical ruler's handle; a click turns the ruler on,
+        // the pointer at the top edge shows the vertical ruler's handle; a click turns the ruler on,
         // a drag moves it and keeps the handle's place; the side handle does the same for the horizontal one.
         [Fact]
         public void EdgeHandlesToggleAndDragTheirRulers()

@@ -9,7 +9,7 @@ namespace ScreenRuler.Tests
     // No licence key exists for this build: the Pro jobs are tried behind the lock.
     public class ProTests
     {
-        // Job 6: in Free the Default profile applies even to a program that has its own; Add is locked, a typed program
+        // in Free the Default profile applies even to a program that has its own; Add is locked, a typed program
         // is kept when the window goes to the tray, Remove works.
         [Fact]
         public void InFreeOnlyTheDefaultProfileApplies()
@@ -47,7 +47,7 @@ namespace ScreenRuler.Tests
             });
         }
 
-        // Job 7: spotlight and cursor following are locked in the settings and do nothing in Free.
+        // spotlight and cursor following are locked in the settings and do nothing in Free.
         [Fact]
         public void ProOptionsAreLockedAndWithoutEffectInFree()
         {
@@ -81,7 +81,7 @@ namespace ScreenRuler.Tests
             });
         }
 
-        // Job 8: no hotkey works in Free, and the hotkey settings are locked.
+        // no hotkey works in Free, and the hotkey settings are locked.
         [Fact]
         public void HotkeysDoNothingInFree()
         {

@@ -6,7 +6,7 @@ namespace ScreenRuler.Tests
 {
     public class RulerTests
     {
-        // Job 2: the tray item lays the horizontal ruler over the window in front, which it follows.
+        // the tray item lays the horizontal ruler over the window in front, which it follows.
         [Fact]
         public void HorizontalRulerFromTheTrayFollowsItsWindow()
         {
@@ -45,7 +45,7 @@ namespace ScreenRuler.Tests
             });
         }
 
-        // Job 3: the vertical ruler, once in use, spans the window's height.
+        // the vertical ruler, once in use, spans the window's height.
         [Fact]
         public void VerticalRulerFromTheTraySpansTheWindowHeight()
         {

@@ -7,7 +7,7 @@ namespace ScreenRuler.Tests
 {
     public class SettingsTests
     {
-        // Job 5: a change in a ruler's column restyles the running ruler at once and is kept; copy fills the other;
+        // a change in a ruler's column restyles the running ruler at once and is kept; copy fills the other;
         // the column names the window the ruler is over.
         [Fact]
         public void RulerLookChangesRestyleTheRunningRulerAndAreKept()
@@ -40,7 +40,7 @@ namespace ScreenRuler.Tests
             });
         }
 
-        // Job 9: Čeština rebuilds the settings window and the tray menu in Czech; the old window is let go.
+        // Čeština rebuilds the settings window and the tray menu in Czech; the old window is let go.
         [Fact]
         public void SwitchingTheLanguageRebuildsWindowAndTrayMenu()
         {
@@ -64,7 +64,7 @@ namespace ScreenRuler.Tests
             });
         }
 
-        // Job 10: the calibration box sets the monitor's pixels per cm; Auto goes back to the DPI's.
+        // the calibration box sets the monitor's pixels per cm; Auto goes back to the DPI's.
         [Fact]
         public void CalibrationSetsPixelsPerCentimetreAndAutoResetsIt()
         {
@@ -89,7 +89,7 @@ namespace ScreenRuler.Tests
             });
         }
 
-        // Job 11: a typed key, an empty box and a clipboard without a key are refused; Pro stays locked.
+        // a typed key, an empty box and a clipboard without a key are refused; Pro stays locked.
         [Fact]
         public void EveryKeyIsRefusedInGeneral()
         {
@@ -117,7 +117,7 @@ namespace ScreenRuler.Tests
             });
         }
 
-        // Job 11: an activation link on the command line is refused with its message.
+        // an activation link on the command line is refused with its message.
         [Fact]
         public void ActivationLinkOnTheCommandLineIsRefused()
         {
@@ -135,7 +135,7 @@ namespace ScreenRuler.Tests
             });
         }
 
-        // Job 13: the close box hides the window to the tray (balloon once); Exit ends and saves.
+        // the close box hides the window to the tray (balloon once); Exit ends and saves.
         [Fact]
         public void CloseBoxHidesToTrayAndExitSaves()
         {

@@ -9,7 +9,7 @@ namespace ScreenRuler.Tests
 {
     public class StartTests
     {
-        // Job 1: /tray starts without the window, a second start brings it forward, /exit ends it.
+        // /tray starts without the window, a second start brings it forward, /exit ends it.
         [Fact]
         public void SecondStartShowsSettingsAndExitEndsTheRunningOne()
         {

@@ -40,7 +40,7 @@ namespace ScreenRuler.Tests
             return status;
         }
 
-        // Job 12: "Check for updates" opens the dialog with the notes, applies revoked serials, and Skip is kept.
+        // "Check for updates" opens the dialog with the notes, applies revoked serials, and Skip is kept.
         [Fact]
         public void CheckFindsTheNewerVersion()
         {
